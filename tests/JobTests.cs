@@ -58,6 +58,20 @@ namespace SizeScaling.Tests
         }
 
         [Fact]
+        public void Day_multipliers_follow_the_size_basis_bias_scrap_floor_and_invalid_sizes()
+        {
+            Lobby.Reset();
+            Cfg.ScrapCountStrength.Value = Cfg.InsidePowerStrength.Value = 1f;
+            Cfg.AllowScrapReduction.Value = false;
+            Assert.Contains("size 0.75 (LLL 0.75, ref 1.50) -> scrap x1.00, value x1.00, inside power x0.71,", Lobby.DayLine(Lobby.Play(Lobby.Level(factory: 0.5f))));
+            Cfg.Basis.Value = SizeBasis.TileAdjusted;
+            Assert.Contains("size 2.40 (LLL 2.40, ref 1.50, scaling size 3.60) -> scrap x1.55,", Lobby.DayLine(Lobby.Play(interior: 1)));
+            Cfg.InteriorScaleBias.Value = "haunted mansion=0.5";
+            Assert.Contains("(LLL 2.40, ref 1.50, scaling size 1.80) -> scrap x1.10,", Lobby.DayLine(Lobby.Play(interior: 1)));
+            Assert.EndsWith("size invalid (LLL n/a, ref 1.50) -> scrap x1.00, value x1.00, inside power x1.00, outside x1.00, traps x1.00, spawns x1.00, invalid size", Lobby.DayLine(Lobby.Play(Lobby.Level(factory: 0f))));
+        }
+
+        [Fact]
         public void Days_that_are_not_scaled()
         {
             Lobby.Reset();

@@ -91,7 +91,7 @@ namespace SizeScaling.Tests
             return Log.Skip(from).ToList();
         }
 
-        internal static string DayLine(List<string> lines) => lines.SingleOrDefault(l => Regex.IsMatch(l, @"SizeScaling: \S+ / .* size "));
+        internal static string DayLine(List<string> lines) => lines.SingleOrDefault(l => Regex.IsMatch(l, @"\] SizeScaling: \S+ / .* size .* -> "));
 
         internal static int Scrap(List<string> lines) => int.Parse(lines.Select(l => Regex.Match(l, @"Scrap: (\d+) items")).Single(m => m.Success).Groups[1].Value);
 
