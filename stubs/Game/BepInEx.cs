@@ -28,11 +28,11 @@ namespace BepInEx
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
 
+        // Hard or soft, a dependency that is present loads first; a missing one is not checked.
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID; this.Flags = Flags;
+            this.DependencyGUID = DependencyGUID;
         }
     }
 

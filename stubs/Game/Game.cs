@@ -120,6 +120,7 @@ public class RoundManager : NetworkBehaviour
         enemyRushIndex = enemyRushDay ? 0 : -1;
         currentMaxInsidePower = currentLevel.maxEnemyPowerCount;
         currentMaxOutsidePower = currentLevel.maxOutsideEnemyPowerCount;
+        Debug.Log("Max enemy power: inside " + currentMaxInsidePower + ", outside " + currentMaxOutsidePower);
     }
 
     // The hour's inside spawn credit: the level's spawn curve averaged over the hour.
@@ -129,9 +130,7 @@ public class RoundManager : NetworkBehaviour
         AnimationCurve c = currentLevel.enemySpawnChanceThroughoutDay;
         float credit = Mathf.Lerp(c.Evaluate(currentHour / 10f), c.Evaluate((currentHour + 1) / 10f), 0.5f);
         currentHour++;
-        CultureInfo inv = CultureInfo.InvariantCulture;
-        Debug.Log("Hour " + currentHour + ": inside spawn credit " + credit.ToString("0.00", inv)
-            + ", max power inside " + currentMaxInsidePower.ToString("0.##", inv) + ", outside " + currentMaxOutsidePower.ToString("0.##", inv));
+        Debug.Log("Hour " + currentHour + ": inside spawn credit " + credit.ToString("0.00", CultureInfo.InvariantCulture));
     }
 }
 
