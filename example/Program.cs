@@ -35,9 +35,7 @@ RoundManager rm = new GameObject("RoundManager").AddComponent<RoundManager>();
 new GameObject("HUDManager").AddComponent<HUDManager>();
 
 // Each interior becomes one of the round's map types; each day line its own level.
-var interiors = new List<string>();
-foreach (string[] d in days.Where(d => !interiors.Contains(d[2])))
-    interiors.Add(d[2]);
+List<string> interiors = days.Select(d => d[2]).Distinct().ToList();
 rm.dungeonFlowTypes = interiors.Select(n => new IndoorMapType
 {
     dungeonFlow = new DungeonFlow { name = n },

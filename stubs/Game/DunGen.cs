@@ -12,7 +12,7 @@ namespace DunGen.Graph
 
 namespace DunGen
 {
-    public enum GenerationStatus { NotStarted, Generating, Complete }
+    public enum GenerationStatus { NotStarted, Complete }
 
     public class Tile : UnityEngine.Object
     {
@@ -34,7 +34,6 @@ namespace DunGen
         // About 30 rooms per unit of LengthMultiplier, each 8 to 32 m a side, all from the seed.
         public void Generate()
         {
-            Status = GenerationStatus.Generating;
             var random = new System.Random(Seed);
             var dungeon = new Dungeon();
             int rooms = Math.Max(1, (int)Math.Round(LengthMultiplier * 30f * (0.8 + 0.4 * random.NextDouble())));

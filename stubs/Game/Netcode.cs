@@ -34,8 +34,7 @@ namespace Unity.Netcode
 
         public void StartHost()
         {
-            _lobby = new Dictionary<ulong, NetworkManager>();
-            Start(ServerClientId, _lobby);
+            Start(ServerClientId, new Dictionary<ulong, NetworkManager>());
             IsServer = true;
             Singleton = this;
         }
