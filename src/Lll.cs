@@ -69,8 +69,8 @@ namespace SizeScaling
         {
             UnityEngine.Object uo = o as UnityEngine.Object;
             // Unity's bool conversion is false for destroyed objects whose reference is still
-            // non-null.
-            if (uo != null) return (bool)uo;
+            // non-null; the reference is compared as object, since Unity's == calls them null.
+            if ((object)uo != null) return (bool)uo;
             return o != null;
         }
 
