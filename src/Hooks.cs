@@ -451,36 +451,36 @@ namespace SizeScaling
                 Day.LllRaw = raw;
                 Day.LllFinal = raw;
                 if (!Cfg.Enabled.Value || !Day.IsHost()) return;
-                SelectableLevel lvl; string dungeon, planet;
-                Skip skip = Day.Check(out lvl, out dungeon, out planet);
+                SelectableLevel lvl; string moon, interior;
+                Skip skip = Day.Check(out lvl, out moon, out interior);
                 if (lvl != null && raw == 1f && lvl.factorySizeMultiplier != 1f)
-                    Plugin.Log.LogDebug("SizeScaling: LLL size is exactly 1.0 on " + dungeon + " / " + planet + " (factory size " + lvl.factorySizeMultiplier + "); the flow may be missing from RoundManager.dungeonFlowTypes (LLL fallback)");
+                    Plugin.Log.LogDebug("SizeScaling: LLL size is exactly 1.0 on " + moon + " / " + interior + " (factory size " + lvl.factorySizeMultiplier + "); the flow may be missing from RoundManager.dungeonFlowTypes (LLL fallback)");
                 if (!Cfg.SizeControlEnabled.Value || skip != Skip.None) return;
                 // A raw size that isn't valid is left as LLL returned it.
                 if (!SizeMath.IsValidSize(raw))
                 {
-                    Day.WarnSizeOnce("LLL returned an invalid size (" + raw + ") for " + dungeon + " / " + planet + "; size control left it alone");
+                    Day.WarnSizeOnce("LLL returned an invalid size (" + raw + ") for " + moon + " / " + interior + "; size control left it alone");
                     return;
                 }
                 InteriorRule r;
-                Lists.Rules.TryGetValue(planet, out r);
+                Lists.Rules.TryGetValue(interior, out r);
                 RoundManager rm = RoundManager.Instance;
                 // Falls back to 1 when there is no RoundManager yet.
-                float curMvs = rm != null ? rm.mapSizeMultiplier : 1f;
-                bool participated;
-                string weird;
-                float final = SizeMath.ControlSize(raw, Cfg.MapSizeMultiplierOverride.Value, curMvs, r,
-                    Cfg.MinSize.Value, Cfg.MaxSize.Value, Cfg.Softness.Value, out participated, out weird);
-                if (weird != null)
-                    Lists.WarnOnce("size control (" + planet + "): " + weird);
+                float sceneMapSize = rm != null ? rm.mapSizeMultiplier : 1f;
+                bool applied;
+                string warning;
+                float final = SizeMath.ControlSize(raw, Cfg.MapSizeMultiplierOverride.Value, sceneMapSize, r,
+                    Cfg.MinSize.Value, Cfg.MaxSize.Value, Cfg.Softness.Value, out applied, out warning);
+                if (warning != null)
+                    Lists.WarnOnce("size control (" + interior + "): " + warning);
                 // __result is only replaced by a valid size. Otherwise LLL's value stands.
                 if (!SizeMath.IsValidSize(final)) return;
                 __result = final;
                 Day.LllFinal = final;
                 // Differences of 0.0005 or less don't count, so float noise doesn't produce a
                 // "capped from" or "raised from" note.
-                Day.SizeChanged = participated && Math.Abs(final - raw) > 0.0005f;
-                Day.LogSizeControl(dungeon, planet, raw, final, participated);
+                Day.SizeChanged = applied && Math.Abs(final - raw) > 0.0005f;
+                Day.LogSizeControl(moon, interior, raw, final, applied);
             }
             catch (Exception e) { Guard.Fail("size control", e); }
         }
