@@ -196,21 +196,21 @@ namespace SizeScaling
                 }
                 else
                 {
-                    float past = Cfg.ReferenceSize.Value;
+                    float refSize = Cfg.ReferenceSize.Value;
                     float exp = Cfg.Exponent.Value;
                     float lo = Cfg.MinMultiplier.Value;
                     float hi = Cfg.MaxMultiplier.Value;
                     bool down = Cfg.ScaleDown.Value;
                     // This is true only while AllowScrapReduction is off, and it is passed only
                     // for scrap count and value; the other four multipliers always pass false.
-                    bool trapsCap = !Cfg.AllowScrapReduction.Value;
+                    bool scrapFloor = !Cfg.AllowScrapReduction.Value;
 
-                    MScrap = SizeMath.Multiplier(s, Cfg.ScrapCountStrength.Value, past, exp, down, lo, hi, trapsCap);
-                    MValue = SizeMath.Multiplier(s, Cfg.ScrapValueStrength.Value, past, exp, down, lo, hi, trapsCap);
-                    MInside = SizeMath.Multiplier(s, Cfg.InsidePowerStrength.Value, past, exp, down, lo, hi, false);
-                    MOutside = SizeMath.Multiplier(s, Cfg.OutsidePowerStrength.Value, past, exp, down, lo, hi, false);
-                    MTraps = SizeMath.Multiplier(s, Cfg.TrapStrength.Value, past, exp, down, lo, hi, false);
-                    MRate = SizeMath.Multiplier(s, Cfg.InsideSpawnRateStrength.Value, past, exp, down, lo, hi, false);
+                    MScrap = SizeMath.Multiplier(s, Cfg.ScrapCountStrength.Value, refSize, exp, down, lo, hi, scrapFloor);
+                    MValue = SizeMath.Multiplier(s, Cfg.ScrapValueStrength.Value, refSize, exp, down, lo, hi, scrapFloor);
+                    MInside = SizeMath.Multiplier(s, Cfg.InsidePowerStrength.Value, refSize, exp, down, lo, hi, false);
+                    MOutside = SizeMath.Multiplier(s, Cfg.OutsidePowerStrength.Value, refSize, exp, down, lo, hi, false);
+                    MTraps = SizeMath.Multiplier(s, Cfg.TrapStrength.Value, refSize, exp, down, lo, hi, false);
+                    MRate = SizeMath.Multiplier(s, Cfg.InsideSpawnRateStrength.Value, refSize, exp, down, lo, hi, false);
                 }
             }
             else if (SkipReason != Skip.Company)
