@@ -142,8 +142,7 @@ namespace SizeScaling
                         byte ver = PayloadVersion;
                         w.WriteValueSafe(in ver);
                         w.WriteValueSafe(in ScalingState.Valid);
-                        int levelId = ScalingState.LevelId;
-                        w.WriteValueSafe(in levelId);
+                        w.WriteValueSafe(in ScalingState.LevelId);
                         w.WriteValueSafe(Trim(ScalingState.Planet));
                         w.WriteValueSafe(Trim(ScalingState.Interior));
                         w.WriteValueSafe(Trim(ScalingState.Note));

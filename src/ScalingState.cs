@@ -34,8 +34,7 @@ namespace SizeScaling
 
         internal static void ResetMultipliers()
         {
-            float one = 1f;
-            SpawnRate = one; Traps = one; OutsidePower = one; InsidePower = one; ScrapValue = one; ScrapCount = one;
+            SpawnRate = 1f; Traps = 1f; OutsidePower = 1f; InsidePower = 1f; ScrapValue = 1f; ScrapCount = 1f;
         }
 
         internal static void Clear()
