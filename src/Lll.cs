@@ -121,12 +121,12 @@ namespace SizeScaling
         static List<string> Names(PropertyInfo listProp, PropertyInfo nameProp)
         {
             var r = new List<string>();
-            IEnumerable flows = Get(listProp, null) as IEnumerable;
-            if (flows == null || nameProp == null) return r;
-            foreach (object f in flows)
+            IEnumerable items = Get(listProp, null) as IEnumerable;
+            if (items == null || nameProp == null) return r;
+            foreach (object item in items)
             {
-                if (!Alive(f)) continue;
-                string n = Get(nameProp, f) as string;
+                if (!Alive(item)) continue;
+                string n = Get(nameProp, item) as string;
                 if (!string.IsNullOrEmpty(n)) r.Add(n);
             }
             return r;
